@@ -60,7 +60,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 			int Finalize();
 
 			[PreserveSig]
-			int GetDisplayName(StringBuilder displayName, ref uint displayNameSize, [MarshalAs(UnmanagedType.U4)]AsmDisplayFlags displayFlags);
+			int GetDisplayName([MarshalAs(UnmanagedType.LPWStr)] StringBuilder displayName, ref uint displayNameSize, [MarshalAs(UnmanagedType.U4)]AsmDisplayFlags displayFlags);
 
 			[PreserveSig]
 			int Reserved(IntPtr refIid, IntPtr reserved1, IntPtr reserved2, StringBuilder reserved3, Int64 reserved4, IntPtr reserved5, uint reserved6, out IntPtr reserved7);
