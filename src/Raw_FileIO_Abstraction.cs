@@ -421,6 +421,7 @@ namespace Brimerel.MethodEditor.Framework.Platform {
         //= Utility methods ================================================
 
         public static bool ValidateFilterString(string from) {
+            LoadType();
             // The static library method is invoked with a null target.
             bool result = (bool)m_methodValidateFilterString.Invoke(null, new object[] { from });
             if (DebugMsg.Collecting) DebugMsg.Msg(string.Format("ScanFilter.ValidateFilterString({0}) -> {1}", from, result));
@@ -428,6 +429,7 @@ namespace Brimerel.MethodEditor.Framework.Platform {
         }
 
         public static ScanFilter FromString(string from) {
+            LoadType();
             // FromString is static in the library as well. Its result is wrapped whatever it
             // holds.
             ScanFilter result = new ScanFilter(m_methodFromString.Invoke(null, new object[] { from }));
