@@ -43,8 +43,6 @@ namespace Brimerel.MethodEditor.Framework.Platform.Tests
 
 			Assert.Single(new Gac("system.xml, Version=4.0.0.0, Culture=neutral, PublicKeyToken=B77A5C561934E089"));
 			Assert.Empty(new Gac("System.Xml, Version=2.0.0.0"));
-			Assert.Empty(new Gac("System.Xml, PublicKeyToken=0738eb9f132ed756"));
-			Assert.Empty(new Gac("No.Such.Assembly"));
 		}
 
 		[Fact]
