@@ -202,13 +202,11 @@ namespace BrimerelFisher.Foundation.IO
 		/// </summary>
 		public ScanFilter[] GetAutoFilter()
 		{
-			var texts = new List<string>();
 			var filters = new List<ScanFilter>();
 			foreach (Scan scan in m_scans)
 			{
-				if (!texts.Contains(scan.Filter.ToString()))
+				if (!filters.Exists(filter => filter.ToString() == scan.Filter.ToString()))
 				{
-					texts.Add(scan.Filter.ToString());
 					filters.Add(scan.Filter);
 				}
 			}
