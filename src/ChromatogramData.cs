@@ -15,12 +15,12 @@ namespace Brimerel.MethodEditor.Framework.Platform
 
 		internal static void LoadType()
 		{
-			// m_asm doubles as the loaded flag, so lookup runs once; if it throws, m_asm is
-			// already set and later calls skip the check.
+			// m_asm doubles as the loaded flag, set only once every lookup has succeeded, so a
+			// lookup that throws runs again on the next call.
 			if (m_asm == null)
 			{
-				m_asm = AssemblyHelper.IoAssembly;
-				m_chromatogramDataType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".ChromatogramData");
+				Assembly asm = AssemblyHelper.IoAssembly;
+				m_chromatogramDataType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".ChromatogramData");
 				// Preload methods
 				m_chromatogramDataType.GetMethods();
 				// Properties are reached through their compiler-generated get_ accessor methods.
@@ -33,8 +33,9 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				{
 					// All three accessors must exist; a partial match fails here rather than at
 					// first use.
-					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of ChromatogramData from " + m_asm.GetName());
+					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of ChromatogramData from " + asm.GetName());
 				}
+				m_asm = asm;
 			}
 		}
 

@@ -68,10 +68,10 @@ namespace Brimerel.MethodEditor.Framework.Platform
 		{
 			if (m_asm == null)
 			{
-				m_asm = AssemblyHelper.IoAssembly;
-				m_chromatogramSettingsType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".ChromatogramSettings");
+				Assembly asm = AssemblyHelper.IoAssembly;
+				m_chromatogramSettingsType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".ChromatogramSettings");
 				// The nested enum is named with '+', the reflection form for nested types.
-				m_traceTypeType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".ChromatogramSettings+TraceType");
+				m_traceTypeType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".ChromatogramSettings+TraceType");
 				// Preload methods
 				m_chromatogramSettingsType.GetMethods();
 				m_methodGetTrace = m_chromatogramSettingsType.GetMethod("get_Trace");
@@ -92,8 +92,9 @@ namespace Brimerel.MethodEditor.Framework.Platform
 					|| m_methodGetFilter == null || m_methodSetFilter == null
 					|| m_methodGetMassRanges == null)
 				{
-					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of ChromatogramSettings from " + m_asm.GetName());
+					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of ChromatogramSettings from " + asm.GetName());
 				}
+				m_asm = asm;
 			}
 		}
 

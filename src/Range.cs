@@ -16,16 +16,17 @@ namespace Brimerel.MethodEditor.Framework.Platform
 		{
 			if (m_asm == null)
 			{
-				m_asm = AssemblyHelper.IoAssembly;
-				m_rangeType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".Range");
+				Assembly asm = AssemblyHelper.IoAssembly;
+				m_rangeType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".Range");
 				// Preload methods
 				m_rangeType.GetMethods();
 				m_methodGetLow = m_rangeType.GetMethod("get_Low");
 				m_methodGetHigh = m_rangeType.GetMethod("get_High");
 				if (m_methodGetLow == null || m_methodGetHigh == null)
 				{
-					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of Range from " + m_asm.GetName());
+					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of Range from " + asm.GetName());
 				}
+				m_asm = asm;
 			}
 		}
 

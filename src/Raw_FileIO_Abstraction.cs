@@ -58,15 +58,15 @@ namespace Brimerel.MethodEditor.Framework.Platform {
 
         /// <summary>
         /// Resolves the library types and methods once. m_asm doubles as the "already loaded"
-        /// marker, so later calls return at once.
+        /// marker, set only once every lookup has succeeded, so later calls return at once.
         /// </summary>
         internal static void LoadType() {
             if (m_asm == null) {
-                m_asm = AssemblyHelper.IoAssembly;
+                Assembly asm = AssemblyHelper.IoAssembly;
 
-                m_rawFileType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".RawFile");
-                m_openFlagType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".OpenFlag");
-                m_instrumentTypeType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".InstrumentType");
+                m_rawFileType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".RawFile");
+                m_openFlagType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".OpenFlag");
+                m_instrumentTypeType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".InstrumentType");
 
                 // Reading ChromatogramSettings.Type loads that wrapper's types too. The array type
                 // is needed to pick the right GetChromatogramData overload.
@@ -113,8 +113,9 @@ namespace Brimerel.MethodEditor.Framework.Platform {
                     m_methodGetChromatogramData == null ||
                     m_methodGetAutoFilter == null ||
                     m_methodGetFilterForScanNumber == null) {
-                    throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of RawFile from " + m_asm.GetName());
+                    throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of RawFile from " + asm.GetName());
                 }
+                m_asm = asm;
             }
         }
 
@@ -346,9 +347,9 @@ namespace Brimerel.MethodEditor.Framework.Platform {
 
         internal static void LoadType() {
             if (m_asm == null) {
-                m_asm = AssemblyHelper.IoAssembly;
+                Assembly asm = AssemblyHelper.IoAssembly;
 
-                m_scanFilterType = AssemblyHelper.GetAssemblyType(m_asm, AssemblyHelper.IoName + ".ScanFilter");
+                m_scanFilterType = AssemblyHelper.GetAssemblyType(asm, AssemblyHelper.IoName + ".ScanFilter");
 
                 // The lookups below match by exact parameter list.
                 m_scanFilterType.GetMethods();
@@ -363,8 +364,9 @@ namespace Brimerel.MethodEditor.Framework.Platform {
                     m_methodToString == null ||
                     m_methodFromString == null) {
                     // As in RawFile, missing methods fail here rather than at first use.
-                    throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of ScanFilter from " + m_asm.GetName());
+                    throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of ScanFilter from " + asm.GetName());
                 }
+                m_asm = asm;
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,6 +33,21 @@ namespace Brimerel.MethodEditor.Framework.Platform.Tests
 			{
 				Assert.True(ScanFilter.ValidateFilterString("Full ms"));
 				Assert.Equal("Full ms2 300.20@cid35", ScanFilter.FromString("Full ms2 300.2@cid35").ToString());
+			});
+		}
+
+		[Fact]
+		public void LoadCheckFailsAgainWhileTheLibraryLacksAMember()
+		{
+			InFreshDomain(() =>
+			{
+				// A library of the wanted name whose Range has no Low or High.
+				AssemblyBuilder library = AppDomain.CurrentDomain.DefineDynamicAssembly(
+					new AssemblyName(AssemblyHelper.IoFileName64), AssemblyBuilderAccess.Run);
+				library.DefineDynamicModule("IO").DefineType(AssemblyHelper.IoName + ".Range", TypeAttributes.Public).CreateType();
+
+				Assert.Contains("Range", Assert.Throws<ReflectionTypeLoadException>(() => LoadCheck.Execute()).Message);
+				Assert.Contains("Range", Assert.Throws<ReflectionTypeLoadException>(() => LoadCheck.Execute()).Message);
 			});
 		}
 
