@@ -225,7 +225,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 			{
 				// The search name must be released here since a throwing constructor leaves no
 				// object to Dispose.
-				Marshal.ReleaseComObject(m_search);
+				if (m_search != null) { Marshal.ReleaseComObject(m_search); }
 				Marshal.ThrowExceptionForHR(hr);
 			}
 		}
