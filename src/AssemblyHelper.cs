@@ -98,9 +98,9 @@ namespace Brimerel.MethodEditor.Framework.Platform
 			string dllPathString = null;
 			foreach (string path in newDllPath)
 			{
-				string filepath = Path.GetFullPath(Path.Combine(path, justName + ".DLL"));
 				try
 				{
+					string filepath = Path.GetFullPath(Path.Combine(path, justName + ".DLL"));
 					if (File.Exists(filepath))
 					{
 						// Temporarily put the folder on the PATH while loading
