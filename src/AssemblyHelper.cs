@@ -54,7 +54,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				justName = assemblyName.Substring(0, pos);
 			}
 
-			Assembly reflectionTypesObjects;
+			Assembly assembly;
 			var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
 			if (loadedAssemblies != null && loadedAssemblies.Length > 0)
 			{
@@ -64,16 +64,15 @@ namespace Brimerel.MethodEditor.Framework.Platform
 					// reused.
 					if (loadedAssembly.GetName().Name.Equals(justName, StringComparison.InvariantCultureIgnoreCase))
 					{
-						reflectionTypesObjects = loadedAssembly;
-						return reflectionTypesObjects;
+						return loadedAssembly;
 					}
 				}
 			}
 
-			reflectionTypesObjects = GetGacAssembly(assemblyName);
-			if ((object)reflectionTypesObjects != null)
+			assembly = GetGacAssembly(assemblyName);
+			if (assembly != null)
 			{
-				return reflectionTypesObjects;
+				return assembly;
 			}
 
 			string oldPath = Environment.GetEnvironmentVariable("PATH");
@@ -83,7 +82,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 
 			// Check the process folder first, then the Foundation folder, our own folder and the fallback subfolders.
 			string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-			string ptmScriptsDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+			string ptmScriptsDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			string processDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 			string brimerelDir = Path.Combine(Path.Combine(programFiles, "Brimerel"), "Foundation");
 
@@ -95,7 +94,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 			newDllPath.Add(Path.Combine(processDir, "Fallback"));
 			newDllPath.Add(Path.Combine(ptmScriptsDir, "Fallback"));
 
-			string dllPathString = null;
+			string firstError = null;
 			foreach (string path in newDllPath)
 			{
 				try
@@ -112,8 +111,8 @@ namespace Brimerel.MethodEditor.Framework.Platform
 								// assembly can be found.
 								Environment.SetEnvironmentVariable("PATH", oldPath + ';' + path);
 							}
-							reflectionTypesObjects = Assembly.LoadFrom(filepath);
-							if (reflectionTypesObjects != null)
+							assembly = Assembly.LoadFrom(filepath);
+							if (assembly != null)
 							{
 								break;
 							}
@@ -130,21 +129,21 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				{
 					// Only the first exception is kept for the failure message; later ones are
 					// dropped.
-					if (dllPathString == null)
+					if (firstError == null)
 					{
-						dllPathString = ex.ToString();
+						firstError = ex.ToString();
 					}
 				}
 			}
 
 			string msg;
-			if (reflectionTypesObjects != null)
+			if (assembly != null)
 			{
-				msg = "Loaded assembly " + reflectionTypesObjects.FullName;
+				msg = "Loaded assembly " + assembly.FullName;
 			}
 			else
 			{
-				msg = "Can not load assembly " + justName + ":\n\n" + dllPathString;
+				msg = "Can not load assembly " + justName + ":\n\n" + firstError;
 				if (m_first)
 				{
 					m_first = false;
@@ -154,7 +153,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				}
 			}
 
-			return reflectionTypesObjects;
+			return assembly;
 		}
 
 		public static Type GetAssemblyType(Assembly asm, string className)
