@@ -166,7 +166,6 @@ namespace Brimerel.MethodEditor.Framework.Platform
 			// GetConstructor returns null when no constructor matches the signature, and Invoke
 			// then throws NullReferenceException.
 			ConstructorInfo constructor = type.GetConstructor(signature);
-			var test = type.GetConstructors();
 
 			return constructor.Invoke(parameters);
 		}
