@@ -33,7 +33,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				{
 					// All three accessors must exist; a partial match fails here rather than at
 					// first use.
-					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of ChromatogramData from " + asm.GetName());
+					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of ChromatogramData from " + asm.GetName());
 				}
 				m_asm = asm;
 			}

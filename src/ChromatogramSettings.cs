@@ -92,7 +92,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 					|| m_methodGetFilter == null || m_methodSetFilter == null
 					|| m_methodGetMassRanges == null)
 				{
-					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of ChromatogramSettings from " + asm.GetName());
+					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of ChromatogramSettings from " + asm.GetName());
 				}
 				m_asm = asm;
 			}

@@ -24,7 +24,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				m_methodGetHigh = m_rangeType.GetMethod("get_High");
 				if (m_methodGetLow == null || m_methodGetHigh == null)
 				{
-					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all " + "properties of Range from " + asm.GetName());
+					throw new ReflectionTypeLoadException(new Type[] { }, new Exception[] { }, "Error loading all properties of Range from " + asm.GetName());
 				}
 				m_asm = asm;
 			}
