@@ -6,7 +6,8 @@ using Xunit;
 namespace Brimerel.MethodEditor.Framework.Platform.Tests
 {
 	/// <summary>
-	/// Job 2, and the GAC step of job 1, over Mono's GAC through the Fusion.dll stand-in.
+	/// GAC lookups, and the GAC step of AssemblyHelper.GetAssembly, over Mono's GAC through the
+	/// Fusion.dll stand-in.
 	/// </summary>
 	public class GacTests
 	{

@@ -6,7 +6,8 @@ using Xunit;
 namespace Brimerel.MethodEditor.Framework.Platform.Tests
 {
 	/// <summary>
-	/// Jobs 1, 3, 4 and 5 through the wrapper classes, on files in the stand-in reader's format.
+	/// Loading the library, raw-file headers, chromatograms and scan filters through the wrapper
+	/// classes, on files in the stand-in reader's format.
 	/// </summary>
 	public class RawFileTests : IDisposable
 	{
