@@ -54,7 +54,6 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				justName = assemblyName.Substring(0, pos);
 			}
 
-			Assembly assembly;
 			var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
 			if (loadedAssemblies != null && loadedAssemblies.Length > 0)
 			{
@@ -69,7 +68,7 @@ namespace Brimerel.MethodEditor.Framework.Platform
 				}
 			}
 
-			assembly = GetGacAssembly(assemblyName);
+			Assembly assembly = GetGacAssembly(assemblyName);
 			if (assembly != null)
 			{
 				return assembly;
